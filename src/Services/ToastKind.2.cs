@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Windows.Threading;
+
+namespace BeldeRa.Services
+{
+    /// <summary>
+    /// Kinds of toast message.
+    /// </summary>
+    public enum ToastKind { Info, Success, Error }
+}
