@@ -176,7 +176,7 @@ public partial class App : Application
         Tray.ShowBalloon("Nueva versión de BeldeRa",
             "Ya está disponible la versión " + UpdateService.Format(r.Latest) +
             ". Haz clic aquí para " + (r.CanAutoInstall ? "actualizar." : "descargarla."),
-            click: async () => await StartUpdate(r));
+            onClick: async () => await StartUpdate(r));
     }
 
     public static async Task StartUpdate(UpdateCheck? r)

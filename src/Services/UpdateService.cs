@@ -17,6 +17,7 @@ namespace BeldeRa.Services
         [DataMember(Name = "version")] public string Version { get; set; }
         [DataMember(Name = "url")] public string Url { get; set; }
         [DataMember(Name = "notas")] public string Notas { get; set; }
+        [DataMember(Name = "instalador")] public string Instalador { get; set; }
     }
 
     public sealed class UpdateCheck
@@ -27,11 +28,17 @@ namespace BeldeRa.Services
         public string Url { get; set; }
         public string Notas { get; set; }
         public string Error { get; set; }
+        public string Instalador { get; set; }     // dirección del instalador, si el manifiesto la da
+
+        // Sin instalador, «Actualizar» abre la página de descarga (Url).
+        public bool CanAutoInstall => !string.IsNullOrEmpty(Instalador);
     }
 
     public static class UpdateService
     {
-        public const string ManifestUrl = "https://descargas.example/beldera/version.json";
+        // UPDATE_MANIFEST_URL apunta la comprobación a otro servidor (p. ej. uno de prueba en esta máquina).
+        public static string ManifestUrl =>
+            Environment.GetEnvironmentVariable("UPDATE_MANIFEST_URL") ?? "https://descargas.example/beldera/version.json";
         public const string DownloadPage = "https://descargas.example/beldera";
 
         public static Version Current
@@ -81,7 +88,8 @@ namespace BeldeRa.Services
                     Latest = latest,
                     HasUpdate = latest > Current,
                     Url = string.IsNullOrEmpty(m.Url) ? DownloadPage : m.Url,
-                    Notas = m.Notas ?? ""
+                    Notas = m.Notas ?? "",
+                    Instalador = m.Instalador
                 };
                 // Only a check that found a newer version is kept; an up-to-date or failed result
                 // clears or leaves this property as it was.
@@ -93,6 +101,26 @@ namespace BeldeRa.Services
                 // Mensaje claro, sin la URL ni el nombre del canal que cae.
                 return new UpdateCheck { Error = "No se pudo comprobar (" + Describe(ex) + ")." };
             }
+        }
+
+        // Baja el instalador a la carpeta temporal y devuelve su ruta; si falla, lanza la excepción.
+        public static async Task<string> DownloadInstallerAsync(UpdateCheck r)
+        {
+            using (var http = new HttpClient())
+            {
+                http.Timeout = TimeSpan.FromMinutes(5);
+                http.DefaultRequestHeaders.UserAgent.ParseAdd("BeldeRa/" + Format(Current));
+                byte[] data = await http.GetByteArrayAsync(r.Instalador).ConfigureAwait(false);
+                string path = Path.Combine(Path.GetTempPath(), Path.GetFileName(new Uri(r.Instalador).LocalPath));
+                File.WriteAllBytes(path, data);
+                return path;
+            }
+        }
+
+        // Por el shell, para que Windows pueda pedir permiso; si el usuario dice que no, sale una Win32Exception.
+        public static void RunInstaller(string path)
+        {
+            using (System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true })) { }
         }
 
         private static string Describe(Exception ex)

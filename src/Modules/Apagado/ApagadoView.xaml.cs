@@ -350,7 +350,7 @@ public partial class ApagadoView : UserControl
         if (seconds < 0)
         {
             App.Toast.Show(error, ToastKind.Error);
-            (mode == ScheduleMode.Minutos ? MinutesBox : ClockBox).Focus();
+            (PowerActionInfo.IsCondition(mode) ? ConditionBox : mode == ScheduleMode.Minutos ? MinutesBox : ClockBox).Focus();
             return;
         }
 

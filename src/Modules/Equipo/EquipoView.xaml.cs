@@ -82,7 +82,7 @@ public partial class EquipoView : UserControl
         Add(rows, CardBuilder.Row("IcoMonitor", "Tarjeta de video",
             i.Gpus.Count > 0 ? string.Join("\n", i.Gpus) : pending));
         Add(rows, CardBuilder.Row("IcoShield", "Número de serie", i.Serial ?? pending,
-            copyButton: i.Serial != null && i.Serial != "No disponible" ? SmallCopyButton(i.Serial) : null));
+            right: i.Serial != null && i.Serial != "No disponible" ? SmallCopyButton(i.Serial) : null));
         if (i.Battery != null)
             Add(rows, CardBuilder.Row("IcoBattery", "Batería", i.Battery));
 

@@ -114,13 +114,13 @@ public partial class LimpiezaView : UserControl
         // items is written from the worker thread, and is read only after the await has finished.
         var bin = await Task.Run(() => CleanupService.RecycleBinSize(out items));
 
-        SetStatus(_tempValue, temp > 0 ? SystemInfoService.FormatBytes(temp) + " para liberar" : "Nada que limpiar");
+        SetStatus(_tempValue, temp > 0 ? SystemInfoService.FormatBytes(temp, false) + " para liberar" : "Nada que limpiar");
         // The count, not the byte size, decides "Vacía", so a bin whose items add up to zero bytes
         // still shows its count.
-        SetStatus(_binValue, items > 0 ? SystemInfoService.FormatBytes(bin) + " en " + items + (items == 1 ? " elemento" : " elementos") : "Vacía");
+        SetStatus(_binValue, items > 0 ? SystemInfoService.FormatBytes(bin, false) + " en " + items + (items == 1 ? " elemento" : " elementos") : "Vacía");
 
         long quick = temp + bin;
-        QuickText.Text = quick > 0 ? "Limpieza rápida · " + SystemInfoService.FormatBytes(quick) : "Limpieza rápida";
+        QuickText.Text = quick > 0 ? "Limpieza rápida · " + SystemInfoService.FormatBytes(quick, false) : "Limpieza rápida";
     }
 
     private static void SetStatus(TextBlock t, string text)

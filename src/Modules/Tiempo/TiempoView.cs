@@ -110,7 +110,7 @@ public partial class TiempoView : UserControl
             };
             CardBuilder.AddDivider(rows);
             rows.Children.Add(CardBuilder.Row(sudden ? "IcoAlert" : "IcoClock", UsageService.FormatRange(s), UsageService.FormatDuration(s.Duration),
-                sub: reason));
+                extra: reason));
         }
     }
 
