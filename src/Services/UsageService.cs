@@ -159,13 +159,11 @@ public sealed class UsageService
     public TimeSpan TodayTotal()
     {
         var today = DateTime.Today.ToUniversalTime();
-        var now = DateTime.UtcNow;
-        var sessions = Data.History.Select(s => (s.StartUtc, s.LastUtc));
-        if (_current.End == null) sessions = sessions.Append((_current.StartUtc, now));
-        return sessions.Aggregate(TimeSpan.Zero, (sum, s) =>
-            s.LastUtc > today && s.LastUtc > s.StartUtc
-                ? sum + (s.LastUtc - (s.StartUtc > today ? s.StartUtc : today))
-                : sum);
+        TimeSpan Part(DateTime start, DateTime end) =>
+            end > today && end > start ? end - (start > today ? start : today) : TimeSpan.Zero;
+        var total = Data.History.Aggregate(TimeSpan.Zero, (sum, s) => sum + Part(s.StartUtc, s.LastUtc));
+        // Una vez sellada, la sesión de ahora ya está en el historial.
+        return _current.End == null ? total + Part(_current.StartUtc, DateTime.UtcNow) : total;
     }
 
     public void StopwatchToggle()
@@ -225,19 +223,10 @@ public sealed class UsageService
 
     // ── formatos ────────────────────────────────────────────────
 
-    public static string FormatClock(TimeSpan t)
-    {
-        int total = (int)Math.Max(0, t.TotalSeconds);
-        return (total / 3600).ToString("00") + ":" + (total % 3600 / 60).ToString("00") + ":" + (total % 60).ToString("00");
-    }
+    // Los formatos de TimeInput, sobre los segundos o minutos ya cumplidos (sin redondear hacia arriba).
+    public static string FormatClock(TimeSpan t) => TimeInput.FormatCountdown(TimeSpan.FromSeconds(Math.Floor(t.TotalSeconds)));
 
-    public static string FormatDuration(TimeSpan t)
-    {
-        int totalMinutes = (int)Math.Max(0, t.TotalMinutes);
-        int h = totalMinutes / 60, m = totalMinutes % 60;
-        if (h == 0) return m + " min";
-        return h + " h" + (m != 0 ? " " + m + " min" : "");
-    }
+    public static string FormatDuration(TimeSpan t) => TimeInput.Humanize(TimeSpan.FromMinutes(Math.Floor(t.TotalMinutes)));
 
     /// <summary>«Hoy», «Ayer» o el día de la semana con la fecha, p. ej. «Lunes 07/12».</summary>
     public static string FormatDay(DateTime local)
