@@ -23,6 +23,7 @@ public partial class DialogWindow : Window
             w.IconBox.Background = (System.Windows.Media.Brush)w.FindResource("AccentSoftBrush");
             w.IconGlyph.Data = (System.Windows.Media.Geometry)w.FindResource("IcoUpdate");
             w.IconGlyph.Foreground = (System.Windows.Media.Brush)w.FindResource("AccentLightBrush");
+            w.YesButton.ClearValue(System.Windows.Controls.Control.BackgroundProperty);
             w.YesButton.Style = (System.Windows.Style)w.FindResource("AccentButton");
         }
         w.TitleText.Text = title;
