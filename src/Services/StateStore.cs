@@ -105,19 +105,25 @@ public sealed class StateStore
     {
         try
         {
-            Directory.CreateDirectory(Folder);
-            var temp = FilePath + ".tmp";
-            // Written to a temp file first, so a crash while writing leaves the previous
-            // state.json whole; only the short delete-then-move gap can lose it.
-            File.WriteAllText(temp, Serialize(Current), new UTF8Encoding(false));
-            if (File.Exists(FilePath))
-                File.Delete(FilePath);
-            File.Move(temp, FilePath);
+            SaveFile(FilePath, Serialize(Current));
         }
         catch (Exception)
         {
             // Guardar el estado no puede tirar la app.
         }
+    }
+
+    /// <summary>Escribe un archivo de la carpeta de la app; lo usan también otros servicios.</summary>
+    internal static void SaveFile(string path, string text)
+    {
+        Directory.CreateDirectory(Folder);
+        var temp = path + ".tmp";
+        // Written to a temp file first, so a crash while writing leaves the previous
+        // file whole; only the short delete-then-move gap can lose it.
+        File.WriteAllText(temp, text, new UTF8Encoding(false));
+        if (File.Exists(path))
+            File.Delete(path);
+        File.Move(temp, path);
     }
 
     private static string Serialize(AppState s) => JsonSerializer.Serialize(s, Options);

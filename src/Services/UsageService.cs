@@ -192,7 +192,7 @@ public sealed class UsageService
         Save();
     }
 
-    /// <summary>Guarda con el mismo archivo temporal que StateStore, para no dejar usage.json a medias.</summary>
+    /// <summary>Guarda como StateStore, por un archivo temporal, para no dejar usage.json a medias.</summary>
     public void Save()
     {
         lock (_gate)
@@ -200,12 +200,7 @@ public sealed class UsageService
             try
             {
                 if (Data.Current != null) Data.Current.LastUtc = DateTime.UtcNow;
-                Directory.CreateDirectory(StateStore.Folder);
-                var temp = FilePath + ".tmp";
-                File.WriteAllText(temp, JsonSerializer.Serialize(Data, Options), new UTF8Encoding(false));
-                if (File.Exists(FilePath))
-                    File.Delete(FilePath);
-                File.Move(temp, FilePath);
+                StateStore.SaveFile(FilePath, JsonSerializer.Serialize(Data, Options));
             }
             catch (Exception)
             {
