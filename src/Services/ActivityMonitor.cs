@@ -16,6 +16,7 @@ public sealed class ActivityMonitor
     private static readonly TimeSpan SampleEvery = TimeSpan.FromSeconds(2);
 
     private long _lastBytes = -1;
+    private string _lastNics = "";
     private DateTime _lastSampleUtc;
     private DateTime? _quietSinceUtc;
 
@@ -45,17 +46,19 @@ public sealed class ActivityMonitor
         // call (-1) only sets the baseline.
         if (_lastBytes < 0 || now - _lastSampleUtc >= SampleEvery)
         {
-            long bytes = ReceivedBytes();
+            long bytes = ReceivedBytes(out string nics);
 
             // If the counter drops (an interface went down or reset), the sample is skipped
-            // instead of producing a negative speed.
-            if (_lastBytes >= 0 && bytes >= _lastBytes)
+            // instead of producing a negative speed. So is a sample where the set of interfaces
+            // changed: one that comes up brings its whole lifetime counter, not a download.
+            if (_lastBytes >= 0 && bytes >= _lastBytes && nics == _lastNics)
             {
                 // Example: 2,048,000 bytes in 2 s gives 2,048,000 / 1024 / 2 = 1000 KB/s.
                 DownloadKBps = (bytes - _lastBytes) / 1024.0 / (now - _lastSampleUtc).TotalSeconds;
             }
 
             _lastBytes = bytes;
+            _lastNics = nics;
             _lastSampleUtc = now;
 
             // Quiet time starts on the first slow sample and is not restarted by later ones; any
@@ -67,10 +70,11 @@ public sealed class ActivityMonitor
         return _quietSinceUtc is DateTime since ? now - since : TimeSpan.Zero;
     }
 
-    /// <summary>Bytes recibidos acumulados por las interfaces de red activas.</summary>
-    private static long ReceivedBytes()
+    /// <summary>Bytes recibidos acumulados por las interfaces de red activas, y cuáles se sumaron.</summary>
+    private static long ReceivedBytes(out string nics)
     {
         long total = 0;
+        nics = "";
 
         try
         {
@@ -83,7 +87,7 @@ public sealed class ActivityMonitor
                     || nic.NetworkInterfaceType == NetworkInterfaceType.Tunnel) continue;
 
                 // One interface that fails to report does not stop the rest from being summed.
-                try { total += nic.GetIPStatistics().BytesReceived; }
+                try { total += nic.GetIPStatistics().BytesReceived; nics += nic.Id + ";"; }
                 catch (Exception) { }
             }
         }
