@@ -96,8 +96,8 @@ public partial class App : Application
         Usage.Start();
         // Both session-ending events are hooked, so logoff or shutdown is recorded through either
         // path. EndSession can therefore receive more than one call.
-        SessionEnding += (_, _) => Usage.EndSession("normal");
-        Microsoft.Win32.SystemEvents.SessionEnding += (_, _) => Usage.EndSession("normal");
+        SessionEnding += (_, _) => Usage.EndSession(SessionEnd.Normal);
+        Microsoft.Win32.SystemEvents.SessionEnding += (_, _) => Usage.EndSession(SessionEnd.Normal);
         ShowUsageNotice();
         ShowUpdatedNotice();
 
@@ -118,7 +118,7 @@ public partial class App : Application
         if (notice == null) return;
         // "repentino" is the End marker for a session that ended without a recorded close. It
         // switches the balloon to the warning style.
-        bool sudden = notice.End == "repentino";
+        bool sudden = notice.End == SessionEnd.Repentino;
         string msg = "La usaste " + UsageService.FormatDuration(notice.Duration)
                                   + " (" + UsageService.FormatRange(notice) + ").";
         // One-shot timer: it stops itself on the first tick, so the balloon appears once, 4 s
@@ -281,7 +281,7 @@ public partial class App : Application
         // IsExiting must be true before Close(), otherwise MainWindow.OnClosing cancels the close
         // and only hides the window.
         IsExiting = true;
-        Usage?.EndSession("app");
+        Usage?.EndSession(SessionEnd.App);
         Tray?.Dispose();
         Current.MainWindow?.Close();
         Current.Shutdown();

@@ -120,7 +120,7 @@ public sealed class ShutdownService
         return r.ExitCode switch
         {
             5    => prefix + " Windows negó el permiso (acceso denegado).",
-            1190 => prefix + " Ya hay un apagado en curso.",
+            ErrorShutdownIsScheduled => prefix + " Ya hay un apagado en curso.",
             1115 => prefix + " El sistema ya se está apagando.",
             _    => prefix + " " + r.Detail
         };

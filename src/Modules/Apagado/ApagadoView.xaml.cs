@@ -178,7 +178,7 @@ public partial class ApagadoView : UserControl
         else if (mode == ScheduleMode.Descarga)
         {
             ConditionText.Text = "Cuando la descarga termine, es decir, cuando la red baje de "
-                                 + ActivityMonitor.FormatSpeed(50)
+                                 + ActivityMonitor.FormatSpeed(ActivityMonitor.QuietKBps)
                                  + " durante:";
             // Starts the preview monitor over each time download mode is picked, taking a first
             // reading right away.
@@ -320,7 +320,7 @@ public partial class ApagadoView : UserControl
                 : SampleNetwork();
 
             PreviewIcon.Data = (Geometry)FindResource("IcoDownload");
-            PreviewText.Text = $"Red ahora: {ActivityMonitor.FormatSpeed(down)}  ·  {action} cuando lleve {seconds / 60} min por debajo de {ActivityMonitor.FormatSpeed(50)}";
+            PreviewText.Text = $"Red ahora: {ActivityMonitor.FormatSpeed(down)}  ·  {action} cuando lleve {seconds / 60} min por debajo de {ActivityMonitor.FormatSpeed(ActivityMonitor.QuietKBps)}";
             return;
         }
 

@@ -71,7 +71,7 @@ public partial class TiempoView : UserControl
         UsageSession? last = history.LastOrDefault();
         // Only the newest session can raise the warning; older sudden endings show only in their
         // own row.
-        if (last is not null && last.End == "repentino")
+        if (last is not null && last.End == SessionEnd.Repentino)
         {
             SuddenText.Text = "La usaste " + UsageService.FormatDuration(last.Duration) + " (" + UsageService.FormatRange(last) + ").";
             SuddenBox.Visibility = Visibility.Visible;
@@ -100,7 +100,7 @@ public partial class TiempoView : UserControl
         // history grows.
         foreach (UsageSession s in history.AsEnumerable().Reverse().Take(HistoryShown))
         {
-            bool sudden = s.End == "repentino";
+            bool sudden = s.End == SessionEnd.Repentino;
             TextBlock reason = new()
             {
                 Text = SessionEnd.Texto(s.End),
