@@ -257,8 +257,6 @@ public partial class ApagadoView : UserControl
 
         if (mode == ScheduleMode.Minutos)
         {
-            mode = ScheduleMode.Minutos;
-
             if (!TimeInput.TryParseMinutes(MinutesBox.Text, out var minutes, out error))
                 return -1;
 

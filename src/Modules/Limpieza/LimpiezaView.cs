@@ -30,11 +30,8 @@ public partial class LimpiezaView : UserControl
         Add(free, CardBuilder.ToolRow("IcoTrash", "Archivos temporales", "Lo que los programas dejan olvidado",
             out _tempValue, ActionButton("Limpiar", async () =>
             {
-                // Keeps a reference to the row's label so the result is written to the row that
-                // started the work.
-                var t = _tempValue;
                 var r = await Task.Run(CleanupService.CleanTemp);
-                Show(t, r, success: true);
+                Show(_tempValue, r, success: true);
             })));
         Add(free, CardBuilder.ToolRow("IcoTrash", "Papelera de reciclaje", "Archivos que ya borraste",
             out _binValue, ActionButton("Vaciar", EmptyBin)));
@@ -46,9 +43,8 @@ public partial class LimpiezaView : UserControl
         Add(fix, CardBuilder.ToolRow("IcoGlobe", "Limpiar caché DNS", "Si una página no carga o se ve desactualizada",
             out _dnsValue, ActionButton("Limpiar", async () =>
             {
-                var t = _dnsValue;
                 var r = await Task.Run(CleanupService.FlushDns);
-                Show(t, r, success: false);
+                Show(_dnsValue, r, success: false);
             })));
         Add(fix, CardBuilder.ToolRow("IcoRefresh", "Reiniciar el Explorador", "Si la barra de tareas o el escritorio se congelan",
             out _explorerValue, ActionButton("Reiniciar", RestartExplorer)));
@@ -139,9 +135,8 @@ public partial class LimpiezaView : UserControl
                 "Se borrarán para siempre " + items + (items == 1 ? " elemento" : " elementos") + ". No se puede deshacer.",
                 "Vaciar", "Cancelar")) return;
 
-        var t = _binValue;
         var r = await Task.Run(CleanupService.EmptyRecycleBin);
-        Show(t, r, success: true);
+        Show(_binValue, r, success: true);
         // Measures again so the bin and quick-clean totals match what was left.
         await Analyze();
     }
@@ -152,9 +147,8 @@ public partial class LimpiezaView : UserControl
                 "La barra de tareas y el escritorio desaparecerán unos segundos. Las ventanas de carpetas abiertas se cerrarán.",
                 "Reiniciar", "Cancelar")) return;
 
-        var t = _explorerValue;
         var r = await Task.Run(CleanupService.RestartExplorer);
-        Show(t, r, success: false);
+        Show(_explorerValue, r, success: false);
     }
 
     /// <summary>
