@@ -64,7 +64,7 @@ namespace BeldeRa.Services
         {
             try
             {
-                // TLS 1.2 en máquinas viejas .- sino el https falla en Win7/8
+                // TLS 1.2 en máquinas viejas: si no, el https falla en Win7/8
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
 
                 string json;
